@@ -39,9 +39,9 @@ public sealed class DatabaseInitializer
             await db.SaveChangesAsync();
 
             db.PriceRules.AddRange(
-                new PriceRule { SupplierId = stopit.Id, Marketplace = Marketplace.Ozon, UpperCost = 300m, Multiplier = 4.5m, SortOrder = 1 },
-                new PriceRule { SupplierId = stopit.Id, Marketplace = Marketplace.Ozon, UpperCost = 400m, Multiplier = 4.2m, SortOrder = 2 },
-                new PriceRule { SupplierId = stopit.Id, Marketplace = Marketplace.Ozon, UpperCost = null, Multiplier = 3.9m, SortOrder = 3 });
+                new PriceRule { SupplierId = stopit.Id, Marketplace = MarketplaceCodes.Ozon, UpperCost = 300m, Multiplier = 4.5m, SortOrder = 1 },
+                new PriceRule { SupplierId = stopit.Id, Marketplace = MarketplaceCodes.Ozon, UpperCost = 400m, Multiplier = 4.2m, SortOrder = 2 },
+                new PriceRule { SupplierId = stopit.Id, Marketplace = MarketplaceCodes.Ozon, UpperCost = null, Multiplier = 3.9m, SortOrder = 3 });
         }
 
         await db.SaveChangesAsync();

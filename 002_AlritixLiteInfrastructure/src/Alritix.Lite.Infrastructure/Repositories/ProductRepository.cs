@@ -101,9 +101,9 @@ public sealed class ProductRepository(AppDbContext db) : IProductRepository
                 : matched.Contains(productOfferId) ? "Найден, но не обновлён"
                 : "Не найден в кабинете";
 
-            if (string.Equals(marketplace, Marketplaces.Wildberries, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(marketplace, MarketplaceCodes.Wildberries, StringComparison.OrdinalIgnoreCase))
                 product.WildberriesSyncStatus = status;
-            else if (string.Equals(marketplace, Marketplaces.YandexMarket, StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(marketplace, MarketplaceCodes.YandexMarket, StringComparison.OrdinalIgnoreCase))
                 product.YandexMarketSyncStatus = status;
             else
                 product.OzonSyncStatus = status;

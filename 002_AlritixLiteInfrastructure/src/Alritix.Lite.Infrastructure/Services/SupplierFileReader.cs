@@ -34,7 +34,7 @@ public sealed class SupplierFileReader : ISupplierFileReader
         var logicalFileType = supplier.FileType.ToUpperInvariant();
         var extension = Path.GetExtension(source);
 
-        var isWorkbookFile = logicalFileType is "XLSX" or "LINK_XLSX" ||
+        var isWorkbookFile = logicalFileType is "XLSX" or "LINK_XLSX" or "EXCEL" ||
             (logicalFileType == "LINK" && (string.Equals(
                 extension,
                 ".xlsx",
@@ -256,7 +256,7 @@ public sealed class SupplierFileReader : ISupplierFileReader
         var logicalFileType = supplier.FileType.ToUpperInvariant();
         var extension = Path.GetExtension(source);
 
-        var isWorkbookFile = logicalFileType is "XLSX" or "LINK_XLSX" ||
+        var isWorkbookFile = logicalFileType is "XLSX" or "LINK_XLSX" or "EXCEL" ||
             (logicalFileType == "LINK" && (string.Equals(
                 extension,
                 ".xlsx",
@@ -700,8 +700,7 @@ public sealed class SupplierFileReader : ISupplierFileReader
     {
         var normalized = (value ?? string.Empty)
             .Trim()
-            .Replace("\u00a0", string.Empty)
-            .Replace(",", string.Empty);
+            .Replace("\u00a0", string.Empty);
 
         if (decimal.TryParse(
                 normalized,

@@ -77,17 +77,17 @@ public sealed class SynchronizationService : ISynchronizationService
 
     private static string NormalizeMarketplace(string marketplace)
     {
-        if (string.Equals(marketplace, Marketplaces.Wildberries, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(marketplace, MarketplaceCodes.Wildberries, StringComparison.OrdinalIgnoreCase))
         {
-            return Marketplaces.Wildberries;
+            return MarketplaceCodes.Wildberries;
         }
 
-        if (string.Equals(marketplace, Marketplaces.Yandex, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(marketplace, MarketplaceCodes.YandexMarket, StringComparison.OrdinalIgnoreCase))
         {
-            return Marketplaces.Yandex;
+            return MarketplaceCodes.YandexMarket;
         }
 
-        return Marketplaces.Ozon;
+        return MarketplaceCodes.Ozon;
     }
 
     public async Task RunSupplierSyncAsync(long supplierId, CancellationToken cancellationToken = default)
@@ -151,7 +151,7 @@ public sealed class SynchronizationService : ISynchronizationService
 
             var settings = await _settingsRepository.GetAsync(cancellationToken);
             ValidateMarketplaceSettings(marketplace, settings);
-            if (!settings.DryRun && string.Equals(marketplace, Marketplaces.Yandex, StringComparison.OrdinalIgnoreCase))
+            if (!settings.DryRun && string.Equals(marketplace, MarketplaceCodes.YandexMarket, StringComparison.OrdinalIgnoreCase))
             {
                 var yandexConnection = await _yandexMarket.CheckConnectionAsync(settings, cancellationToken);
                 if (!yandexConnection.IsSuccessful)
@@ -182,7 +182,7 @@ public sealed class SynchronizationService : ISynchronizationService
             matched = calculations.Select(calculation => calculation.OfferId).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             await _products.UpdateCalculatedAsync(calculations, cancellationToken);
 
-            var updatePrices = string.Equals(marketplace, Marketplaces.Wildberries, StringComparison.OrdinalIgnoreCase)
+            var updatePrices = string.Equals(marketplace, MarketplaceCodes.Wildberries, StringComparison.OrdinalIgnoreCase)
                 ? settings.UpdatePrices
                 : settings.UpdatePrices || settings.UpdateMinimumPrices;
             var updateStocks = settings.UpdateStocks;
@@ -190,7 +190,7 @@ public sealed class SynchronizationService : ISynchronizationService
             MarketplaceUpdateResult priceResult;
             MarketplaceUpdateResult stockResult;
 
-            if (string.Equals(marketplace, Marketplaces.Wildberries, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(marketplace, MarketplaceCodes.Wildberries, StringComparison.OrdinalIgnoreCase))
             {
                 var wildberriesMappings = await _wildberries.GetProductMappingsAsync(settings.WildberriesApiToken, cancellationToken);
                 var wildberriesMappedArticles = wildberriesMappings
@@ -201,7 +201,7 @@ public sealed class SynchronizationService : ISynchronizationService
                 priceResult = await _wildberries.UpdatePricesAsync(calculations, wildberriesMappedArticles, settings, cancellationToken);
                 stockResult = await _wildberries.UpdateStocksAsync(calculations, wildberriesMappedArticles, settings, cancellationToken);
             }
-            else if (string.Equals(marketplace, Marketplaces.Yandex, StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(marketplace, MarketplaceCodes.YandexMarket, StringComparison.OrdinalIgnoreCase))
             {
                 var yandexExistingOfferIds = await _yandexMarket.GetExistingOfferIdsAsync(calculations.Select(calculation => calculation.OfferId).ToArray(), settings, cancellationToken);
                 var linkedYandexCalculations = calculations.Where(calculation => yandexExistingOfferIds.Contains(calculation.OfferId)).ToArray();
@@ -410,17 +410,17 @@ public sealed class SynchronizationService : ISynchronizationService
 
         if (settings.OzonEnabled)
         {
-            result.Add(Marketplaces.Ozon);
+            result.Add(MarketplaceCodes.Ozon);
         }
 
         if (settings.WildberriesEnabled)
         {
-            result.Add(Marketplaces.Wildberries);
+            result.Add(MarketplaceCodes.Wildberries);
         }
 
         if (settings.YandexMarketEnabled)
         {
-            result.Add(Marketplaces.Yandex);
+            result.Add(MarketplaceCodes.YandexMarket);
         }
 
         if (result.Count == 0)
@@ -433,13 +433,13 @@ public sealed class SynchronizationService : ISynchronizationService
 
     private static void ValidateMarketplaceSettings(string marketplace, GeneralSettings settings)
     {
-        if (string.Equals(marketplace, Marketplaces.Ozon, StringComparison.OrdinalIgnoreCase)
+        if (string.Equals(marketplace, MarketplaceCodes.Ozon, StringComparison.OrdinalIgnoreCase)
             && !settings.OzonEnabled)
         {
             throw new InvalidOperationException("Маркетплейс Ozon выключен в настройках.");
         }
 
-        if (string.Equals(marketplace, Marketplaces.Wildberries, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(marketplace, MarketplaceCodes.Wildberries, StringComparison.OrdinalIgnoreCase))
         {
             if (!settings.WildberriesEnabled)
             {
@@ -457,7 +457,7 @@ public sealed class SynchronizationService : ISynchronizationService
             }
         }
 
-        if (string.Equals(marketplace, Marketplaces.Yandex, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(marketplace, MarketplaceCodes.YandexMarket, StringComparison.OrdinalIgnoreCase))
         {
             if (!settings.YandexMarketEnabled)
             {

@@ -59,6 +59,34 @@ public sealed class SynchronizationServiceTests
     }
 
     [Fact]
+    public async Task Syncs_a_supplier_to_wildberries()
+    {
+        var (db, supplier, settings) = await PrepareAsync(MarketplaceCodes.Wildberries);
+        await using var _ = db;
+        settings.WildberriesEnabled = true;
+        settings.WildberriesApiToken = "wb-token";
+        settings.WildberriesWarehouseId = "55";
+        settings.DryRun = false;
+        await new GeneralSettingsRepository(db).SaveAsync(settings);
+        var handler = new TestHandler((request, _) => request.RequestUri!.AbsolutePath switch
+        {
+            "/content/v2/get/cards/list" => TestHandler.Json("""{"cards":[{"nmID":101,"vendorCode":"A-1","sizes":[{"skus":["2000000000011"]}]}],"cursor":{"total":1}}"""),
+            "/api/v2/upload/task" => TestHandler.Json("""{"data":{"id":9001},"error":false}"""),
+            _ => new HttpResponseMessage(System.Net.HttpStatusCode.NoContent),
+        });
+
+        var service = TestData.CreateSync(db, handler);
+        await service.RunSupplierMarketplaceSyncAsync(supplier.Id, MarketplaceCodes.Wildberries);
+
+        Assert.Equal(
+            "Результат Wildberries: обработано строк прайса 1, совпало товаров 1, принято 1, обновлено 1, отправлено 0, не обновлено 0. Задачи на обновление: 9001.",
+            service.LastSummary);
+        Assert.Equal("/api/v3/stocks/55", handler.Sent[2].Request.RequestUri!.AbsolutePath);
+        var product = Assert.Single(await new ProductRepository(db).GetAllAsync());
+        Assert.Equal(("Обновлён", "Не синхронизирован"), (product.WildberriesSyncStatus, product.OzonSyncStatus));
+    }
+
+    [Fact]
     public async Task Refuses_a_second_run_while_one_runs()
     {
         var (db, supplier, settings) = await PrepareAsync(MarketplaceCodes.Ozon);

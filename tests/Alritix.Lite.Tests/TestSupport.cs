@@ -65,7 +65,7 @@ internal static class TestData
             new GeneralSettingsRepository(db),
             new PriceRuleCalculator(),
             new OzonApiClient(http),
-            null!,
+            new WildberriesApiClient(http),
             null!,
             new SyncLogRepository(db));
     }

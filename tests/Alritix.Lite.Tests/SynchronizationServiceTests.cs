@@ -87,6 +87,31 @@ public sealed class SynchronizationServiceTests
     }
 
     [Fact]
+    public async Task Syncs_a_supplier_to_yandex_market_and_skips_offers_missing_from_the_catalogue()
+    {
+        var (db, supplier, settings) = await PrepareAsync(MarketplaceCodes.YandexMarket);
+        await using var _ = db;
+        File.AppendAllText(supplier.PriceUrl, "C-3;Утюг;300;2\n");
+        settings.YandexMarketEnabled = true;
+        settings.YandexMarketApiKey = "ym-key";
+        settings.YandexMarketCampaignId = "12";
+        settings.YandexMarketBusinessId = "34";
+        settings.DryRun = false;
+        await new GeneralSettingsRepository(db).SaveAsync(settings);
+        var handler = new TestHandler((request, _) => request.RequestUri!.AbsolutePath == "/v2/businesses/34/offer-mappings"
+            ? TestHandler.Json("""{"status":"OK","result":{"offerMappings":[{"offer":{"offerId":"A-1"}}]}}""")
+            : TestHandler.Json("""{"status":"OK"}"""));
+
+        var service = TestData.CreateSync(db, handler);
+        await service.RunSupplierMarketplaceSyncAsync(supplier.Id, MarketplaceCodes.YandexMarket);
+
+        Assert.StartsWith("Результат YandexMarket: обработано строк прайса 2, совпало товаров 2, принято 1, обновлено 1, отправлено 0, не обновлено 1.", service.LastSummary);
+        Assert.Contains("C-3: пропущен, в Yandex.Market offer_id не найден в каталоге", service.LastSummary);
+        var statuses = (await new ProductRepository(db).GetAllAsync()).ToDictionary(p => p.OfferId, p => p.YandexMarketSyncStatus);
+        Assert.Equal(("Обновлён", "Не найден в кабинете"), (statuses["A-1"], statuses["C-3"]));
+    }
+
+    [Fact]
     public async Task Refuses_a_second_run_while_one_runs()
     {
         var (db, supplier, settings) = await PrepareAsync(MarketplaceCodes.Ozon);

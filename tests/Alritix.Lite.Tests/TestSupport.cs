@@ -66,7 +66,7 @@ internal static class TestData
             new PriceRuleCalculator(),
             new OzonApiClient(http),
             new WildberriesApiClient(http),
-            null!,
+            new YandexMarketApiClient(http),
             new SyncLogRepository(db));
     }
 }

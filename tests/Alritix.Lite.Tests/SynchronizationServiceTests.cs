@@ -112,6 +112,20 @@ public sealed class SynchronizationServiceTests
     }
 
     [Fact]
+    public async Task Runs_every_enabled_supplier_on_every_enabled_marketplace()
+    {
+        var (db, _, _) = await PrepareAsync(MarketplaceCodes.Ozon);
+        await using var _ = db;
+        var suppliers = new SupplierRepository(db);
+        await suppliers.UpdateEnabledAsync((await suppliers.GetAllAsync()).Single(s => s.Name == "Стопит").Id, false);
+
+        await TestData.CreateSync(db, new TestHandler((_, _) => TestHandler.Json("{}"))).RunFullSyncAsync();
+
+        var log = Assert.Single(await new SyncLogRepository(db).GetRecentAsync());
+        Assert.Equal(("Ozon · Альфа", "Пробный запуск выполнен"), (log.Operation, log.Status));
+    }
+
+    [Fact]
     public async Task Refuses_a_second_run_while_one_runs()
     {
         var (db, supplier, settings) = await PrepareAsync(MarketplaceCodes.Ozon);

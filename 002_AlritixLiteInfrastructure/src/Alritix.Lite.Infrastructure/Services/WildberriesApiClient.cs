@@ -51,9 +51,9 @@ public sealed class WildberriesApiClient : IWildberriesApiClient
         {
             var response = await SendAsync(apiToken, HttpMethod.Post, MarketplaceDefaults.WildberriesContentApiBaseUrl, "content/v2/get/cards/list", CreateCardsRequest(CardsPageSize, updatedAt, nmId), cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccess) throw new HttpRequestException("Не удалось получить карточки Wildberries: " + response.Error);
-            var page = ParseCards(response.Body);
-            mappings.AddRange(page);
             using var document = JsonDocument.Parse(response.Body);
+            var page = ReadCards(document.RootElement);
+            mappings.AddRange(page);
             if (page.Count == 0 || !document.RootElement.TryGetProperty("cursor", out var cursor)) break;
             var total = cursor.TryGetProperty("total", out var totalElement) && totalElement.TryGetInt32(out var t) ? t : 0;
             if (total < CardsPageSize) break;
@@ -156,7 +156,12 @@ public sealed class WildberriesApiClient : IWildberriesApiClient
     private static List<WildberriesProductMapping> ParseCards(string body)
     {
         using var document = JsonDocument.Parse(body);
-        if (!document.RootElement.TryGetProperty("cards", out var cards) || cards.ValueKind != JsonValueKind.Array) return [];
+        return ReadCards(document.RootElement);
+    }
+
+    private static List<WildberriesProductMapping> ReadCards(JsonElement root)
+    {
+        if (!root.TryGetProperty("cards", out var cards) || cards.ValueKind != JsonValueKind.Array) return [];
         return cards.EnumerateArray().Select(card => new WildberriesProductMapping
         {
             VendorCode = card.TryGetProperty("vendorCode", out var vendorCode) ? vendorCode.GetString() ?? string.Empty : string.Empty,

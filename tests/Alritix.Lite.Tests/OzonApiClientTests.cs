@@ -50,7 +50,7 @@ public sealed class OzonApiClientTests
     public async Task Keeps_the_current_price_when_only_the_minimum_is_updated_and_reads_item_errors()
     {
         var handler = new TestHandler((request, _) => request.RequestUri!.AbsolutePath == "/v3/product/info/list"
-            ? TestHandler.Json("""{"items":[{"offer_id":"A-1","price":"250.00","old_price":"300","min_price":"150"}]}""")
+            ? TestHandler.Json("""{"items":[{"offer_id":"A-1","marketing_price":"220","price":"250.00","old_price":"300","min_price":"150"}]}""")
             : TestHandler.Json("""{"result":[{"offer_id":"A-1","updated":false,"errors":[{"code":"PRICE_TOO_LOW","message":"Цена ниже допустимой"}]}]}"""));
         var settings = CreateSettings();
         settings.UpdatePrices = false;

@@ -68,16 +68,21 @@ public sealed class SupplierFileReaderTests
 
         Assert.Equal(["Артикул", "Наименование", "Цена", "Остаток"], await reader.GetHeadersAsync(supplier));
         Assert.Equal([new SupplierProductRow("A-1", "Чайник", string.Empty, 1500.5m, 7)], await reader.DownloadAndParseAsync(supplier));
+        supplier.StockColumn = string.Empty;
+        Assert.Equal(7, (await reader.DownloadAndParseAsync(supplier)).Single().Stock);
     }
 
     [Fact]
-    public async Task Names_a_missing_column()
+    public async Task Falls_back_to_known_column_names_and_names_a_missing_one()
     {
-        var path = TestData.WriteFile(".csv", Encoding.UTF8.GetBytes("Артикул;Цена;Остаток\nA-1;10;1\n"));
-        var supplier = CreateSupplier(path, "CSV");
+        var reader = new SupplierFileReader(new HttpClient());
+        var supplier = CreateSupplier(TestData.WriteFile(".csv", Encoding.UTF8.GetBytes("Артикул;Цена;Остаток\nA-1;10;1\n")), "CSV");
         supplier.PriceColumn = "Стоимость";
+        supplier.BrandColumn = "Бренд";
 
-        var error = await Assert.ThrowsAsync<InvalidDataException>(() => new SupplierFileReader(new HttpClient()).DownloadAndParseAsync(supplier));
+        Assert.Equal([new SupplierProductRow("A-1", "A-1", string.Empty, 10m, 1)], await reader.DownloadAndParseAsync(supplier));
+        supplier.PriceUrl = TestData.WriteFile(".csv", Encoding.UTF8.GetBytes("Артикул;Сумма;Остаток\nA-1;10;1\n"));
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => reader.DownloadAndParseAsync(supplier));
 
         Assert.Contains("«Стоимость»", error.Message);
     }

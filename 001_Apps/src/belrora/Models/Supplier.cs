@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 
 namespace Alritix.Lite.Core.Models
 {
@@ -98,7 +99,10 @@ namespace Alritix.Lite.Core.Models
             set
             {
                 if (SetProperty(ref isEnabled, value))
+                {
+                    RaisePropertyChanged(nameof(StatusColor));
                     RaisePropertyChanged(nameof(DisplayStatus));
+                }
             }
         }
 
@@ -235,11 +239,10 @@ namespace Alritix.Lite.Core.Models
                 }
 
                 // Остальные сообщения очищаем от служебных пометок.
-                return raw
+                return Regex.Replace(raw
                     .Replace("Пустой файл", string.Empty, StringComparison.OrdinalIgnoreCase)
                     .Replace("Неверный URL", string.Empty, StringComparison.OrdinalIgnoreCase)
-                    .Replace("Недет.тип", string.Empty, StringComparison.OrdinalIgnoreCase)
-                    .Replace("страниц", "страница")
+                    .Replace("Недет.тип", string.Empty, StringComparison.OrdinalIgnoreCase), @"\bстраниц\b", "страница")
                     .Trim(' ', ':', '-');
             }
         }

@@ -97,7 +97,7 @@ public sealed class DatabaseInitializer
     /// </summary>
     private async Task EnsureSupplierPasswordColumnAsync()
     {
-        await using var connection = db.Database.GetDbConnection();
+        var connection = db.Database.GetDbConnection();
         if (connection.State != ConnectionState.Open)
             await connection.OpenAsync();
 
@@ -129,7 +129,7 @@ public sealed class DatabaseInitializer
     /// </summary>
     private async Task EnsureProductColumnsAsync()
     {
-        await using var connection = db.Database.GetDbConnection();
+        var connection = db.Database.GetDbConnection();
         if (connection.State != ConnectionState.Open)
             await connection.OpenAsync();
 
@@ -158,7 +158,7 @@ public sealed class DatabaseInitializer
     /// </summary>
     private async Task EnsureSettingsColumnsAsync()
     {
-        await using var connection = db.Database.GetDbConnection();
+        var connection = db.Database.GetDbConnection();
         if (connection.State != ConnectionState.Open)
             await connection.OpenAsync();
 

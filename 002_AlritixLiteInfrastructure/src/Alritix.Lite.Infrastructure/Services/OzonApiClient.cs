@@ -99,7 +99,7 @@ public sealed class OzonApiClient : IOzonApiClient
         {
             var offerId = GetString(item, "offer_id"); if (string.IsNullOrWhiteSpace(offerId)) continue;
             var source = item.TryGetProperty("price", out var priceElement) && priceElement.ValueKind == JsonValueKind.Object ? priceElement : item;
-            var price = GetDecimal(source, "price_value", "marketing_price", "price", "value", "old_price");
+            var price = GetDecimal(source, "price_value", "price", "marketing_price", "value", "old_price");
             var minimum = GetDecimal(source, "min_price");
             var old = GetDecimal(source, "old_price");
             if (price > 0m) prices[offerId] = new OzonPriceSnapshot(price, minimum, old);

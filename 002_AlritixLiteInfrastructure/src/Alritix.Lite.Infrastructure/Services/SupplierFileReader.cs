@@ -594,7 +594,7 @@ public sealed class SupplierFileReader : ISupplierFileReader
             "Количество");
         var brandHeader = string.IsNullOrWhiteSpace(supplier.BrandColumn)
             ? null
-            : RequireHeader(supplier.BrandColumn, headers, normalizedHeaders, "Brand", "Трейдмарка");
+            : FindHeader(supplier.BrandColumn, headers, normalizedHeaders, "Brand", "Трейдмарка");
 
         var result = new List<SupplierProductRow>();
 
@@ -642,6 +642,11 @@ public sealed class SupplierFileReader : ISupplierFileReader
             columns.TryGetValue(normalized, out var index))
         {
             return index;
+        }
+
+        if (FindColumnOptional(columns, preferred, fallback) is { } fallbackIndex)
+        {
+            return fallbackIndex;
         }
 
         var headers = displayHeaders is { Count: > 0 }
@@ -760,9 +765,14 @@ public sealed class SupplierFileReader : ISupplierFileReader
         var normalized = NormalizeHeader(preferred);
         var exactIndex = Array.FindIndex(normalizedHeaders, h => h == normalized);
 
-        if (exactIndex >= 0)
+        if (exactIndex >= 0 && normalized.Length > 0)
         {
             return headers[exactIndex];
+        }
+
+        if (FindHeader(preferred, headers, normalizedHeaders, fallback) is { } fallbackHeader)
+        {
+            return fallbackHeader;
         }
 
         var available = string.Join("; ", headers.Take(20));

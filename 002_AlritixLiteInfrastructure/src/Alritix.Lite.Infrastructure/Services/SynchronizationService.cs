@@ -249,7 +249,8 @@ public sealed class SynchronizationService : ISynchronizationService
                 .ToArray();
 
             var taskIds = priceResult.TaskIds;
-            LastSummary = BuildSummary(marketplaceName, settings.DryRun, processed, matched, accepted, updated, pending, notUpdated, errors, taskIds);
+            var summary = BuildSummary(marketplaceName, settings.DryRun, processed, matched, accepted, updated, pending, notUpdated, errors, taskIds);
+            LastSummary = string.IsNullOrEmpty(LastSummary) ? summary : LastSummary + Environment.NewLine + summary;
             var status = settings.DryRun
                 ? "Пробный запуск выполнен"
                 : notUpdated > 0
@@ -273,7 +274,7 @@ public sealed class SynchronizationService : ISynchronizationService
                 DateTime.UtcNow,
                 cancellationToken);
 
-            await _logs.CompleteAsync(logId, status, processed, matched, accepted, updated, pending, notUpdated, LastSummary, cancellationToken);
+            await _logs.CompleteAsync(logId, status, processed, matched, accepted, updated, pending, notUpdated, summary, cancellationToken);
         }
         catch (Exception ex)
         {

@@ -25,7 +25,7 @@ public sealed class PriceRuleCalculator : IPriceRuleCalculator
             ?? orderedRules.FirstOrDefault(c => !c.UpperCost.HasValue)
             ?? throw new InvalidOperationException($"Нет правила для цены {product.SupplierName}.");
 
-        var price = RoundUpToFixed(discountedCost * matchedRule.Multiplier);
+        var price = RoundUpToNine(discountedCost * matchedRule.Multiplier);
         var oldPrice = 0m;
         var stock = (int)Math.Floor(Math.Clamp(
             product.SupplierStock - settings.StockReserve,
@@ -43,6 +43,6 @@ public sealed class PriceRuleCalculator : IPriceRuleCalculator
             stock);
     }
 
-    private static decimal RoundUpToFixed(decimal value)
+    private static decimal RoundUpToNine(decimal value)
         => value <= 0 ? 0 : Math.Ceiling(value / 10m) * 10m - 1m;
 }

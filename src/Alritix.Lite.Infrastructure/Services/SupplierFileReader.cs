@@ -327,7 +327,7 @@ public sealed class SupplierFileReader : ISupplierFileReader
             "ID",
             "Код");
         var nameIndex = string.IsNullOrWhiteSpace(supplier.NameColumn)
-            ? (int?)null
+            ? null
             : FindColumnOptional(columnIndexes, supplier.NameColumn, "Наименование", "Name", "Товар");
         var priceIndex = RequireColumn(
             columnIndexes,
@@ -347,7 +347,7 @@ public sealed class SupplierFileReader : ISupplierFileReader
             "Кол-во",
             "Количество");
         var brandIndex = string.IsNullOrWhiteSpace(supplier.BrandColumn)
-            ? (int?)null
+            ? null
             : FindColumnOptional(columnIndexes, supplier.BrandColumn, "Бренд", "Brand", "Трейдмарка");
 
         var result = new List<SupplierProductRow>();

@@ -248,8 +248,7 @@ public sealed class SynchronizationService : ISynchronizationService
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToArray();
 
-            var taskIds = priceResult.TaskIds;
-            var summary = BuildSummary(marketplaceName, settings.DryRun, processed, matched, accepted, updated, pending, notUpdated, errors, taskIds);
+            var summary = BuildSummary(marketplaceName, settings.DryRun, processed, matched, accepted, updated, pending, notUpdated, errors, priceResult.TaskIds);
             LastSummary = string.IsNullOrEmpty(LastSummary) ? summary : LastSummary + Environment.NewLine + summary;
             var status = settings.DryRun
                 ? "Пробный запуск выполнен"
@@ -361,8 +360,7 @@ public sealed class SynchronizationService : ISynchronizationService
             }
         }
 
-        var totalMatched = matched.Length;
-        var notUpdated = Math.Max(0, totalMatched - updated.Count - pending.Count);
+        var notUpdated = Math.Max(0, matched.Length - updated.Count - pending.Count);
         return new SyncResult(allUpdated.Count, updated.Count, pending.Count, notUpdated, allUpdated, updated, pending);
     }
 
